@@ -1,0 +1,10 @@
+namespace welveTo {
+    public enum OPMODE {
+        UNKNOWN,
+        MANUAL,
+        SEMIAUTO,
+        AUTO,
+        OTHERS,
+        OFFLINE = 99,
+    }
+}

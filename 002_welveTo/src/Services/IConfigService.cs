@@ -1,0 +1,8 @@
+namespace welveTo.Services {
+    /// <summary>
+    /// Initializes configuration.
+    /// </summary>
+    public interface IConfigService {
+        void Init();
+    }
+}
