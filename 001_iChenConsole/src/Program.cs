@@ -2,7 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Resolution;
 using welveTo;
 
 namespace iChenConsole

@@ -1,4 +1,3 @@
-using SimpleEventBrokerExtension;
 using System;
 
 namespace welveTo

@@ -62,7 +62,7 @@ namespace welveTo
         {
             get
             {
-                return CLIENT_TYPE.Controller;
+                return CLIENT_TYPE.CONTROLLER;
             }
         }
 
@@ -417,7 +417,7 @@ namespace welveTo
             Disabled = 8,
         }
 
-        public Controller(ILogger log, IConfig config, ICore core, [Microsoft.Practices.Unity.Dependency("New")] Func<MsgHeader> msgHeaderFactory, string ip, int port, IDataStoreService dataStoreService, IUserService userService, ICloudStoreService cloudStoreService, ICacheService cacheService)
+        public Controller(ILogger log, IConfig config, ICore core, [Unity.Dependency("New")] Func<MsgHeader> msgHeaderFactory, string ip, int port, IDataStoreService dataStoreService, IUserService userService, ICloudStoreService cloudStoreService, ICacheService cacheService)
             : base(log)
         {
             //==============================
@@ -844,7 +844,7 @@ namespace welveTo
                     x.Priority = MsgHeader.PRIORITY_HIGH;
                     x.ClientType = ClientType;
                     x.ToInQueue = true;
-                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                 });
                 OnControllerSendMsgEvent(tMsg);
 
@@ -945,7 +945,7 @@ namespace welveTo
             var outMsg = controllerSendMsgFactory().With(x =>
             {
                 x.Header = msgHeaderFactory();
-                x.Header.CommandID = (int)MSGCOMMAND_S2C.JOIN;
+                x.Header.CommandID = (int)MSGCOMMAND_S2C.JOIN_REPLY;
                 x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                 x.Header.Arg1 = ((int)code).GetByteArrayFromValue();
                 x.IP = IP;
@@ -1063,7 +1063,7 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_HIGH;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
@@ -1146,7 +1146,7 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_NORMAL;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
@@ -1191,7 +1191,7 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_HIGH;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
@@ -1238,7 +1238,7 @@ namespace welveTo
                 {
                     x.Header = msgHeaderFactory();
                     log.Debug("Sending time-sync: "+x.Header.SendTime);
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.TIME_SYNC;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.TIMESYNC;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     if (x.Data != null)
                     {
@@ -1257,7 +1257,7 @@ namespace welveTo
                 ControllerSendMsgEventArgs pwdMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.LEVELGOT;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.PWDLEVEL_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = m_User.Level.GetByteArrayFromValue();
                     x.Header.Arg2 = m_User.AutomaticAllowed.GetByteArrayFromValue();
@@ -1288,16 +1288,16 @@ namespace welveTo
                     x.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.ClientType = ClientType;
                     x.ToInQueue = true;
-                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                 });
                 OnControllerSendMsgEvent(tMsg);
 
                 bool countable;
-                if (!m_ControllerType.GetCountableFlag(JobMode, out countable)) dataStore.GetJobModeCountable(OP_Jobmode, OP_Language);
+                if (!m_ControllerType.GetCountableFlag(JobMode, out countable)) countable = dataStore.GetJobModeCountable(OP_Jobmode, OP_Language);
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBMODE_UPDATE;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.COUNTABLEFLAG_CHANGE;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = ((int)JobMode).GetByteArrayFromValue();
                     x.Header.Arg2 = (countable ? 1 : 0).GetByteArrayFromValue();
@@ -1369,14 +1369,14 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_HIGH;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
             var outMsg = controllerSendMsgFactory().With(x =>
             {
                 x.Header = msgHeaderFactory();
-                x.Header.CommandID = (int)MSGCOMMAND_S2C.LEVELGOT;
+                x.Header.CommandID = (int)MSGCOMMAND_S2C.PWDLEVEL_REPLY;
                 x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                 x.Header.Arg1 = m_User.Level.GetByteArrayFromValue();
                 x.Header.Arg2 = m_User.AutomaticAllowed.GetByteArrayFromValue();
@@ -1457,14 +1457,14 @@ namespace welveTo
                         x.Priority = MsgHeader.PRIORITY_HIGH;
                         x.ClientType = ClientType;
                         x.ToInQueue = true;
-                        x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                        x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                     });
                     OnControllerSendMsgEvent(tMsg);
 
                     outMsg = controllerSendMsgFactory().With(x =>
                     {
                         x.Header = msgHeaderFactory();
-                        x.Header.CommandID = (int)MSGCOMMAND_S2C.LEVELGOT;
+                        x.Header.CommandID = (int)MSGCOMMAND_S2C.PWDLEVEL_REPLY;
                         x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                         x.Header.Arg1 = m_User.Level.GetByteArrayFromValue();
                         x.Header.Arg2 = m_User.AutomaticAllowed.GetByteArrayFromValue();
@@ -1511,14 +1511,14 @@ namespace welveTo
                             x.Priority = MsgHeader.PRIORITY_HIGH;
                             x.ClientType = ClientType;
                             x.ToInQueue = true;
-                            x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                            x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                         });
                         OnControllerSendMsgEvent(tMsg);
 
                         outMsg = controllerSendMsgFactory().With(x =>
                         {
                             x.Header = msgHeaderFactory();
-                            x.Header.CommandID = (int)MSGCOMMAND_S2C.LEVELGOT;
+                            x.Header.CommandID = (int)MSGCOMMAND_S2C.PWDLEVEL_REPLY;
                             x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                             x.Header.Arg1 = m_User.Level.GetByteArrayFromValue();
                             x.Header.Arg2 = m_User.AutomaticAllowed.GetByteArrayFromValue();
@@ -1549,7 +1549,7 @@ namespace welveTo
                             x.Priority = MsgHeader.PRIORITY_HIGH;
                             x.ClientType = ClientType;
                             x.ToInQueue = true;
-                            x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                            x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                         });
                         OnControllerSendMsgEvent(tMsg);
                     }
@@ -1667,7 +1667,7 @@ namespace welveTo
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLDDATARECEIVED;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLDDATA_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     if (x.Data != null)
                     {
@@ -1709,7 +1709,7 @@ namespace welveTo
             var outMsg = controllerSendMsgFactory().With(x =>
             {
                 x.Header = msgHeaderFactory();
-                x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLD_INFO_REQ;
+                x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLD_SUMMARY_INFO_REQ;
                 x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                 if (arg != null)
                 {
@@ -1792,7 +1792,7 @@ namespace welveTo
                         x.Priority = MsgHeader.PRIORITY_HIGH;
                         x.ClientType = ClientType;
                         x.ToInQueue = true;
-                        x.Filter = FilterBuilder.BuildFilter(sTerminalIP, nTerminalPort, CLIENT_TYPE.Terminal);
+                        x.Filter = FilterBuilder.BuildFilter(sTerminalIP, nTerminalPort, CLIENT_TYPE.TERMINAL);
                     });
                     OnControllerSendMsgEvent(tMsg);
                 }
@@ -1830,7 +1830,7 @@ namespace welveTo
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLDDATALIST;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLDDATALIST_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = moldList.Count.GetByteArrayFromValue();
                     x.Data = TextEncoding.GetBytes(strMold);
@@ -1934,7 +1934,7 @@ namespace welveTo
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.TRANSFERMOLD;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.MOLDDATA;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = jMoldName.Length.GetByteArrayFromValue();
 
@@ -1980,7 +1980,7 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_HIGH;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
@@ -2007,12 +2007,12 @@ namespace welveTo
                 JobMode = jmode;
 
                 bool countable;
-                if (!m_ControllerType.GetCountableFlag(JobMode, out countable)) dataStore.GetJobModeCountable(OP_Jobmode, OP_Language);
+                if (!m_ControllerType.GetCountableFlag(JobMode, out countable)) countable = dataStore.GetJobModeCountable(OP_Jobmode, OP_Language);
 
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBMODE_UPDATE;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.COUNTABLEFLAG_CHANGE;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = ((int)JobMode).GetByteArrayFromValue();
                     x.Header.Arg2 = (countable ? 1 : 0).GetByteArrayFromValue();
@@ -2037,7 +2037,7 @@ namespace welveTo
                 x.Priority = MsgHeader.PRIORITY_HIGH;
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
-                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
             });
             OnControllerSendMsgEvent(tMsg);
 
@@ -2072,7 +2072,7 @@ namespace welveTo
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBMODE_LIST;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBMODE_LIST_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = jobModeList.Length.GetByteArrayFromValue();
                     x.Data = TextEncoding.GetBytes(list);
@@ -2120,7 +2120,7 @@ namespace welveTo
                     x.Priority = MsgHeader.PRIORITY_HIGH;
                     x.ClientType = ClientType;
                     x.ToInQueue = true;
-                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                 });
                 OnControllerSendMsgEvent(tMsg);
 
@@ -2181,7 +2181,7 @@ namespace welveTo
             outMsg = controllerSendMsgFactory().With(x =>
             {
                 x.Header = msgHeaderFactory();
-                x.Header.CommandID = (int)MSGCOMMAND_S2C.CONTROLLER_JOBCARDLIST;
+                x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBCARD_LIST_REPLY;
                 x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                 x.Header.Arg1 = this.SerialId.GetByteArrayFromValue();
                 x.Header.Arg2 = header.Arg2; // Number of job cards.
@@ -2219,7 +2219,7 @@ namespace welveTo
                     x.Priority = MsgHeader.PRIORITY_HIGH;
                     x.ClientType = ClientType;
                     x.ToInQueue = true;
-                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                 });
                 OnControllerSendMsgEvent(tMsg);
             }
@@ -2258,7 +2258,7 @@ namespace welveTo
                 outMsg = controllerSendMsgFactory().With(x =>
                 {
                     x.Header = msgHeaderFactory();
-                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBCARDLIST;
+                    x.Header.CommandID = (int)MSGCOMMAND_S2C.JOBCARD_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = header.Arg1;
                     x.Header.Arg2 = moldList.Count.GetByteArrayFromValue();
@@ -2321,7 +2321,7 @@ namespace welveTo
                     x.Priority = MsgHeader.PRIORITY_HIGH;
                     x.ClientType = ClientType;
                     x.ToInQueue = true;
-                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.Terminal);
+                    x.Filter = FilterBuilder.BuildFilter(OrgId, CLIENT_TYPE.TERMINAL);
                 });
                 OnControllerSendMsgEvent(tMsg);
             }

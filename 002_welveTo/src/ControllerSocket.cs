@@ -37,7 +37,7 @@ namespace welveTo
         private readonly Func<byte[], IMsgHeader> msgHeaderFactory;
         private readonly ICore core;
 
-        private DataStream.DATATYPE m_DataType = DataStream.DATATYPE.NONE;
+        private DataStream.DATATYPE m_DataType = DataStream.DATATYPE.UNKNOWN;
 
         /// <summary>
         /// Controller types grouped by wire encoding; detection tries each distinct encoding and
@@ -45,16 +45,16 @@ namespace welveTo
         /// </summary>
         private static readonly IReadOnlyDictionary<CONTROLLERTYPE, DataStream.DATATYPE> ProtocolsMap = new Dictionary<CONTROLLERTYPE, DataStream.DATATYPE>()
         {
-            { CONTROLLERTYPE.Ai_01, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.Ai_02, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.Ai_11, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.Ai_12, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.CPC_60, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.MPC_60, DataStream.DATATYPE.PROTOCOL2 },
-            { CONTROLLERTYPE.SPS3300, DataStream.DATATYPE.PROTOCOL1 },
-            { CONTROLLERTYPE.CBmold_300, DataStream.DATATYPE.PROTOCOL1 },
-            { CONTROLLERTYPE.CBmold_800, DataStream.DATATYPE.PROTOCOL1 },
-            { CONTROLLERTYPE.CDC2KWin, DataStream.DATATYPE.PROTOCOL5 },
+            { CONTROLLERTYPE.Ai_01, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.Ai_02, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.Ai_11, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.Ai_12, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.CPC_60, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.MPC_60, DataStream.DATATYPE.Ai },
+            { CONTROLLERTYPE.SPS3300, DataStream.DATATYPE.R3K },
+            { CONTROLLERTYPE.CBmold_300, DataStream.DATATYPE.R3K },
+            { CONTROLLERTYPE.CBmold_800, DataStream.DATATYPE.R3K },
+            { CONTROLLERTYPE.CDC2KWin, DataStream.DATATYPE.CDC2KWin },
         };
         #endregion
 
@@ -79,9 +79,9 @@ namespace welveTo
         /// </summary>
         protected virtual void OnControllerSocketRecvMsgEvent(IMsgHeader header, byte[] data, string ip, int port, CLIENT_TYPE clientType)
         {
-            // Action status arrays are left out of the debug log, while all other commands are
+            // Action changes are left out of the debug log, while all other commands are
             // logged.
-            if (header.CommandID != (ushort)MSGCOMMAND_C2S.ACTION_STATUS_ARRAY)
+            if (header.CommandID != (ushort)MSGCOMMAND_C2S.ACTION_CHANGE)
                 log.Debug("Socket received from [{1}:{2}] command ID [{0:X4}]", header.CommandID, IP, Port);
 
             ControllerSocketRecvMsgEvent?.Invoke
@@ -114,7 +114,7 @@ namespace welveTo
             /// <summary>
             /// ControllerSocket, hardcoded, for now
             /// </summary>
-            get { return CLIENT_TYPE.ControllerSocket; }
+            get { return CLIENT_TYPE.CONTROLLER; }
         }
 
         public string IP { get; }
@@ -256,7 +256,7 @@ namespace welveTo
 
             // Once detected, the protocol is fixed; a header that no longer decodes throws rather
             // than falling back to detection.
-            if (m_DataType != DataStream.DATATYPE.NONE)
+            if (m_DataType != DataStream.DATATYPE.UNKNOWN)
             {
                 // The first 8 header bytes are passed as the start point and are not decoded, so
                 // the magic number and CRC stay readable in clear.
@@ -657,7 +657,7 @@ namespace welveTo
         {
             // Nothing is sent until the controller's encoding has been detected from a received
             // header.
-            if (m_DataType == DataStream.DATATYPE.NONE)
+            if (m_DataType == DataStream.DATATYPE.UNKNOWN)
                 return; // message only valid with right datatype
 
             if (e is ControllerSendMsgEventArgs)
@@ -722,7 +722,7 @@ namespace welveTo
                         try
                         {
                             var sentCnt = s.EndSend(ar);
-                            if (header.CommandID != (ushort)MSGCOMMAND_S2C.CONTROLLER_STATUS)
+                            if (header.CommandID != (ushort)MSGCOMMAND_S2C.STATUS_REQ)
                                 log.Debug("Socket [{0}:{1}] sent command {2} [{3:X4}] with {4} bytes", IP, Port, (MSGCOMMAND_S2C)header.CommandID, header.CommandID, sentCnt);
                         }
                         catch (SocketException ex)

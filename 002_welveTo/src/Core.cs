@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Threading;
 using iChen.OpenProtocol;
 using welveTo.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using SimpleEventBroker;
 using SuperWebSocket;
 using Utils;
@@ -130,7 +130,7 @@ namespace welveTo
         /// Constructor
         /// </summary>
         /// <param name="container"></param>
-        public Core(ILogger log, string id, Microsoft.Practices.Unity.IUnityContainer container, IConfig config,
+        public Core(ILogger log, string id, IUnityContainer container, IConfig config,
             SimpleEventBroker.EventBroker eventBroker,
             Func<System.Net.Sockets.Socket, IClientConnection> controllerSocketFactory,
             Func<IWebSocketSession, IClientConnection> terminalWebSocketFactory,
@@ -152,7 +152,6 @@ namespace welveTo
                 log.Info($"iChen Server 4.0 (version {typeof(Core).Assembly.GetName().Version})");
                 log.Info("Initializing iChen Server...");
 
-                configService.Init();
                 this.configService = configService;
                 this.config = config;
                 this.userService = userService;
@@ -202,6 +201,7 @@ namespace welveTo
                 // Fails and shuts down if data store is not initialized
                 iChen.Persistence.Server.DataStore.GetAllControllersAsync("default").Wait();
                 log.Info("Data store initialized.");
+                configService.Init();
 
                 // Cloud storage counts only with a non-blank key; with both stores enabled, the
                 // database wins in the log message.

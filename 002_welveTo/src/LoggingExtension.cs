@@ -1,8 +1,8 @@
 using System;
-using Microsoft.Practices.ObjectBuilder2;
-using Microsoft.Practices.Unity;
-using Microsoft.Practices.Unity.ObjectBuilder;
-using System.Reflection;
+using Unity.Builder;
+using Unity.Extension;
+using Unity.Policy;
+using Unity.Resolution;
 
 namespace welveTo
 {
@@ -14,36 +14,11 @@ namespace welveTo
     {
         protected override void Initialize()
         {
-            Context.Policies.SetDefault<IConstructorSelectorPolicy>(new LoggingConstructorSelectorPolicy());
-        }
-    }
-
-    class LoggingConstructorSelectorPolicy : DefaultUnityConstructorSelectorPolicy
-    {
-        protected override IDependencyResolverPolicy CreateResolver(ParameterInfo parameter)
-        {
-            // Any other parameter type falls through to Unity's normal resolution.
-            if (parameter.ParameterType == typeof(ILogger))
-                return new LoggerResolverPolicy(parameter.Member.DeclaringType);
-
-            return base.CreateResolver(parameter);
-        }
-    }
-
-    class LoggerResolverPolicy : IDependencyResolverPolicy
-    {
-        private readonly Type _dependantType;
-
-        public LoggerResolverPolicy(Type dependantType)
-        {
-            _dependantType = dependantType;
-        }
-
-        public object Resolve(IBuilderContext context)
-        {
             // A new FileLog is created on each resolve, so loggers are not shared between
-            // instances.
-            return new FileLog(_dependantType);
+            // instances; c.DeclaringType is the type whose constructor asked for it.
+            Context.Policies.Set(typeof(ILogger), typeof(ResolveDelegateFactory),
+                (ResolveDelegateFactory)((ref BuilderContext _) =>
+                    (ref BuilderContext c) => new FileLog(c.DeclaringType ?? typeof(FileLog))));
         }
     }
 }

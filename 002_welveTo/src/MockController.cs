@@ -1,6 +1,6 @@
 using Utils;
 using iChen.OpenProtocol;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -211,13 +211,13 @@ namespace welveTo
                 x.ClientType = ClientType;
                 x.ToInQueue = true;
                 // Only subscribers whose reference is an IEventFilter with client type
-                // BRILANIX_COCKPIT get the message; everyone else is skipped.
+                // TERMINAL get the message; everyone else is skipped.
                 x.Filter = new Action<Subscriber, object, BaseEventArgs>((sub, s, args) =>
                 {
                     if (sub.Reference is IEventFilter)
                     {
                         var evtFilter = (IEventFilter)sub.Reference;
-                        if (evtFilter.ClientType == CLIENT_TYPE.BRILANIX_COCKPIT)
+                        if (evtFilter.ClientType == CLIENT_TYPE.TERMINAL)
                         {
                             ((Action<object, object>)sub.MethodDelegate)(s, args);
                         }

@@ -2,7 +2,7 @@ using iChen.OpenProtocol;
 using iChen.Persistence.Server;
 using iChen.Persistence.Web;
 using welveTo.Services;
-using Microsoft.Practices.Unity;
+using Unity;
 using SimpleEventBroker;
 using System;
 using System.Text;

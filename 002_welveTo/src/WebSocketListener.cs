@@ -33,7 +33,7 @@ namespace welveTo
     public bool IsConnected { get { return (true); } }
     public bool IsSocketAlive { get; private set; } = false;
 
-    public Utils.CLIENT_TYPE ClientType { get { return (Utils.CLIENT_TYPE.TERMINAL_MONITOR); } }
+    public Utils.CLIENT_TYPE ClientType { get { return (Utils.CLIENT_TYPE.TERMINAL); } }
 
     public DateTime LastConnectionTime { get; }
     public DateTime LastDisconnectionTime { get; private set; }
@@ -257,7 +257,7 @@ namespace welveTo
         log.Debug("New WebSocket Message Data : {0}", message);
 
         // A message that fails to parse throws here. It is logged by the catch below and dropped.
-        OnTerminalWebSocketRecvMsgEvent(Message.ParseJSON(message), ip, port, Utils.CLIENT_TYPE.TERMINAL_MONITOR);
+        OnTerminalWebSocketRecvMsgEvent(Message.ParseJSON(message), ip, port, Utils.CLIENT_TYPE.TERMINAL);
       }
       catch (Exception ex)
       {

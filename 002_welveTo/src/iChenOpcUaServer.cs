@@ -8,6 +8,8 @@ using System.Net;
 
 namespace welveTo
 {
+    public interface IOpcUaSession { }
+
     public class OpcUaSession : IOpcUaSession
     {
         private OpcSession session;

@@ -3,7 +3,10 @@ using iChen.Analytics;
 using iChen.OpenProtocol;
 using iChen.Persistence;
 using welveTo.Services;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Lifetime;
+using Unity.Resolution;
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
@@ -21,6 +24,7 @@ namespace welveTo
         {
             // A new container is built here, and callers must use the returned instance.
             container = new UnityContainer();
+            log4net.Config.XmlConfigurator.Configure(new System.IO.FileInfo(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(FileLog).Assembly.Location), "log4net.config")));
 
             // Core singleton elements
             IConfig config = new Config(null, "welveTo" + ".config");
@@ -38,6 +42,7 @@ namespace welveTo
                 .RegisterType<IMsgHeader, MsgHeader>("New", new InjectionConstructor(new InjectionParameter<ILogger>(new FileLog(typeof(MsgHeader)))))
                 .RegisterType<IMsgHeader, MsgHeader>("Deserialize", new InjectionConstructor(new InjectionParameter<ILogger>(new FileLog(typeof(MsgHeader))), typeof(byte[])))
                 .RegisterType<Func<byte[], IMsgHeader>>(new InjectionFactory(c => new Func<byte[], IMsgHeader>((x) => c.Resolve<IMsgHeader>("Deserialize", new ParameterOverride("header", x)))))
+                .RegisterType<MsgHeader>("New", new InjectionConstructor(new InjectionParameter<ILogger>(new FileLog(typeof(MsgHeader)))))
                 .RegisterType<Func<IMsgHeader>>(new InjectionFactory(c => new Func<IMsgHeader>(() => c.Resolve<IMsgHeader>("New"))))
                 .RegisterType<IController, Controller>()
                 .RegisterType<Func<string, int, IController>>(new InjectionFactory(c => new Func<string, int, IController>((x, y) => c.Resolve<IController>(new ParameterOverride("ip", x), new ParameterOverride("port", y)))))

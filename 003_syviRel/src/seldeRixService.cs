@@ -2,7 +2,8 @@ using System;
 using System.ComponentModel;
 using System.ServiceProcess;
 using welveTo;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Resolution;
 
 namespace syviRel
 {
@@ -12,6 +13,8 @@ namespace syviRel
 		private ICore               core = null;
 		private IContainer components = null;
 		
+		static void Main() => ServiceBase.Run(new seldeRixService());
+
 		public seldeRixService()
 		{
 			InitializeComponent();

@@ -80,21 +80,21 @@ namespace Utils {
 			return (ushort)(sum % 0x10000);
 		}
 
-		public static uint Get32BitsValueFromByteArray(byte[] arg) {
+		public static uint Get32BitsValueFromByteArray(this byte[] arg) {
 			GCHandle handle = GCHandle.Alloc(arg, GCHandleType.Pinned);
 			uint value = (uint)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(uint));
 			handle.Free();
 			return value;
 		}
 
-		public static int Get32BitsSignedValueFromByteArray(byte[] arg) {
+		public static int Get32BitsSignedValueFromByteArray(this byte[] arg) {
 			GCHandle handle = GCHandle.Alloc(arg, GCHandleType.Pinned);
 			int value = (int)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(int));
 			handle.Free();
 			return value;
 		}
 
-		public static float GetFloatValueFromByteArray(byte[] arg) {
+		public static float GetFloatValueFromByteArray(this byte[] arg) {
 			GCHandle handle = GCHandle.Alloc(arg, GCHandleType.Pinned);
 			float value = (float)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(float));
 			handle.Free();
@@ -113,7 +113,7 @@ namespace Utils {
 			public byte data4;
 		}
 
-		public static byte[] GetByteArrayFromValue(object input) {
+		public static byte[] GetByteArrayFromValue(this object input) {
 			byte[] arg = new byte[Marshal.SizeOf(input)];
 
 			GCHandle handle = GCHandle.Alloc(arg, GCHandleType.Pinned);
@@ -161,7 +161,7 @@ namespace Utils {
 		/// </summary>
 		/// <param name="dt"></param>
 		/// <returns></returns>
-		public static UInt32 GetUInt32FromDateTime(DateTime dt) {
+		public static UInt32 GetUInt32FromDateTime(this DateTime dt) {
 			UInt32 strDateTime = 0;
 
 			strDateTime += (UInt32)dt.Second;
@@ -187,7 +187,7 @@ namespace Utils {
 			public byte addr4;
 		}
 
-		public static byte[] GetByteArrayFromIPString(string sIP) {
+		public static byte[] GetByteArrayFromIPString(this string sIP) {
 			string[] ipAddrEachSeg = sIP.Split('.');
 
 			if (ipAddrEachSeg.Length != 4) return null;
@@ -202,7 +202,7 @@ namespace Utils {
 			return arg;
 		}
 
-		public static string GetIPStringFromByteArray(byte[] arg) {
+		public static string GetIPStringFromByteArray(this byte[] arg) {
 			if (arg.Length != 4) return "";
 			return string.Format("{0}.{1}.{2}.{3}", arg[0], arg[1], arg[2], arg[3]);
 		}
@@ -217,9 +217,9 @@ namespace Utils {
 			public ushort Build;
 		}
 
-		public static Version GetVersionFromVERSION_T(VERSION_T version) => new Version(version.Major, version.Minor, version.Build);
+		public static Version GetVersionFromVERSION_T(this VERSION_T version) => new Version(version.Major, version.Minor, version.Build);
 
-		public static Version GetVersionFromByteArray(byte[] input) {
+		public static Version GetVersionFromByteArray(this byte[] input) {
 			GCHandle handle = GCHandle.Alloc(input, GCHandleType.Pinned);
 			VERSION_T version = (VERSION_T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(VERSION_T));
 			handle.Free();

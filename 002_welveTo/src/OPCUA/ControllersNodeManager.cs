@@ -236,7 +236,7 @@ namespace welveTo.OPCUA
         private async Task CreateControllerNodesAsync()
         {
             // Initialize controllers from cache
-            var allControllers = await dataStore.GetControllers().ConfigureAwait(false);
+            var allControllers = await dataStore.GetControllers("default").ConfigureAwait(false);
 
             // Machines come from the data store, so machines that are not connected also get a
             // folder, with status fields filled from stored values.

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 
 namespace welveTo.Services
 {
+  using Controller = iChen.OpenProtocol.Controller;
+
   /// <summary>
   /// Each machine's fields are stored under its serial id. Serial id 0 is an index that maps each
   /// serial id, as text, to its organization id.

@@ -10,6 +10,7 @@ namespace welveTo.Services {
         }
 
         public void Init() {
+            CreateDefaultUser().Wait();
         }
 
         /// <summary>

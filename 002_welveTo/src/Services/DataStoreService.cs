@@ -1,6 +1,7 @@
 namespace welveTo.Services {
     using iChen.OpenProtocol;
     using iChen.Persistence.Server;
+    using Controller = iChen.Persistence.Server.Controller;
     using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
@@ -49,6 +50,7 @@ namespace welveTo.Services {
                     controller.Version = version;
                     controller.Model = model;
                     controller.IP = ip;
+                    controller.IsEnabled = true;
                 } else {
                     // Also not awaited; it keeps the stored enabled flag and name and only
                     // refreshes type, version, model and IP, which are then copied onto the

@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 
 namespace welveTo.Services {
+    using Controller = iChen.OpenProtocol.Controller;
+
     /// <summary>
     /// Per-controller state keyed by serial id, with each value stored under a named field.
     /// </summary>

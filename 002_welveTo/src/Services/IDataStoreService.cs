@@ -2,9 +2,10 @@ using iChen.OpenProtocol;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using iChen.Persistence.Server;
-using Controller = iChen.Persistence.Server.Controller;
 
 namespace welveTo.Services {
+    using Controller = iChen.Persistence.Server.Controller;
+
     /// <summary>
     /// Asynchronous access to organizations, controllers and molds in the persistent store.
     /// </summary>
