@@ -13,7 +13,6 @@ namespace iChen.Persistence.Server
         public string Version { get; set; }
         public string Model { get; set; }
         public string IP { get; set; }
-        /// <summary>A controller built by hand for a first join is enabled, as its stored row will be.</summary>
         public bool IsEnabled { get; set; }
         /// <summary>Hours from UTC, or null to use the organization's.</summary>
         public double? TimeZoneOffset { get; set; }
