@@ -114,5 +114,17 @@ namespace welveTo.Tests
         }
 
         public void Dispose() => tcp.Close();
+
+        /// <summary>Waits for one frame of each command, in any order (the server's out threads may reorder).</summary>
+        public Frame[] ExpectAll(params MSGCOMMAND_S2C[] cmds)
+        {
+            var got = new Frame[cmds.Length];
+            var until = DateTime.Now.AddMilliseconds(5000);
+            while (got.Contains(null) && frames.TryTake(out var f, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                for (int i = 0; i < cmds.Length; i++)
+                    if (got[i] == null && f.Header.CommandID == (ushort)cmds[i]) { got[i] = f; break; }
+            if (got.Contains(null)) throw new TimeoutException($"No {string.Join(", ", cmds.Where((c, i) => got[i] == null))} from the server.");
+            return got;
+        }
     }
 }
