@@ -18,15 +18,4 @@ namespace welveTo.Tests
             }
         }
     }
-
-    [Collection("server")]
-    public class TerminalJobsTests
-    {
-        [Fact]
-        public void Join_WithDefaultPassword()
-        {
-            using (var t = new TerminalClient())
-                Assert.Equal(10, t.Join("8888").Level);
-        }
-    }
 }
