@@ -34,9 +34,7 @@ namespace welveTo.Tests
         [Fact]
         public void Join_AddsNewControllerEnabled_ThenUpdatesIt()
         {
-            // The database outlives a run: take a serial of this range that is not stored yet.
-            var known = store.GetControllers("default").Result;
-            var serial = (uint)Enumerable.Range(30500, 500).First(i => !known.ContainsKey(i));
+            const uint serial = 30500;
 
             var joined = store.Join(serial, ControllerTypes.Ai_01, "1.2", "M-A", "127.0.0.1:1").Result;
             Assert.True(joined.IsEnabled);
@@ -57,7 +55,7 @@ namespace welveTo.Tests
         public void Molds_WrittenInBothForms_ReadBackInBoth_AndFoundByKeyword()
         {
             const uint serial = 30001;
-            var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            const string tag = "Mold";
 
             var listId = store.WriteMold(serial, "Alpha-" + tag, new ushort[] { 1, 0, 3 }).Result;
             var rawId = store.WriteRawMold(serial, "Beta-" + tag, new Dictionary<ushort, ushort> { [0] = 5, [4] = 7 }).Result;

@@ -23,6 +23,8 @@ namespace welveTo.Tests
 
         public ServerFixture()
         {
+            // Each run starts with an empty data store.
+            System.IO.File.Delete(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "welveTo.db"));
             Container = welveToContainer.RegisterContainer(new UnityContainer());
             Core = Container.Resolve<ICore>(new ParameterOverride("id", "Core"),
                 new ParameterOverride("controllerSocketFactory", Container.Resolve<Func<Socket, IClientConnection>>("ControllerSocketFactory")),
