@@ -191,10 +191,11 @@ namespace iChen.OpenProtocol
         public Controller Controller { get; private set; }
     }
 
-    public class CycleDataMessage : Message
+    /// <summary>Values of one controller with its job card, mold and operator: CycleData and MoldData.</summary>
+    public abstract class ControllerDataMessage : Message
     {
-        private CycleDataMessage() { }
-        public CycleDataMessage(uint controllerId, string jobCardId, string moldId, uint operatorId,
+        protected ControllerDataMessage() { }
+        protected ControllerDataMessage(uint controllerId, string jobCardId, string moldId, uint operatorId,
             IEnumerable<KeyValuePair<string, double>> data, DateTime time, int priority) : base(priority) {
             ControllerId = controllerId;
             JobCardId = jobCardId;
@@ -212,25 +213,20 @@ namespace iChen.OpenProtocol
         public DateTime Time { get; private set; }
     }
 
-    public class MoldDataMessage : Message
+    public class CycleDataMessage : ControllerDataMessage
+    {
+        private CycleDataMessage() { }
+        public CycleDataMessage(uint controllerId, string jobCardId, string moldId, uint operatorId,
+            IEnumerable<KeyValuePair<string, double>> data, DateTime time, int priority)
+            : base(controllerId, jobCardId, moldId, operatorId, data, time, priority) { }
+    }
+
+    public class MoldDataMessage : ControllerDataMessage
     {
         private MoldDataMessage() { }
         public MoldDataMessage(uint controllerId, string jobCardId, string moldId, uint operatorId,
-            IEnumerable<KeyValuePair<string, double>> data, DateTime time, int priority) : base(priority) {
-            ControllerId = controllerId;
-            JobCardId = jobCardId;
-            MoldId = moldId;
-            OperatorId = operatorId;
-            Data = Copy(data, StringComparer.OrdinalIgnoreCase);
-            Time = time;
-        }
-
-        public uint ControllerId { get; private set; }
-        public string JobCardId { get; private set; }
-        public string MoldId { get; private set; }
-        public uint OperatorId { get; private set; }
-        public IReadOnlyDictionary<string, double> Data { get; private set; }
-        public DateTime Time { get; private set; }
+            IEnumerable<KeyValuePair<string, double>> data, DateTime time, int priority)
+            : base(controllerId, jobCardId, moldId, operatorId, data, time, priority) { }
     }
 
     /// <summary>Asks the terminal who the operator with this password is.</summary>
