@@ -73,6 +73,12 @@ namespace welveTo.Tests
                 sps.Join(10002);
                 sps.ExpectAll(MSGCOMMAND_S2C.JOIN_REPLY, MSGCOMMAND_S2C.STATUS_REQ, MSGCOMMAND_S2C.MOLD_SUMMARY_INFO_REQ);
             }
+            using (var ai = new ControllerClient((byte)CONTROLLERTYPE.Ai_01))
+            {
+                // The Ai family loads its mapping tables from the embedded resource on first use.
+                ai.Join(10003);
+                ai.Expect(MSGCOMMAND_S2C.JOIN_REPLY);
+            }
         }
 
         [Fact]
