@@ -67,6 +67,15 @@ namespace welveTo.Tests
             lock (tcp) tcp.GetStream().Write(data, 0, data.Length);
         }
 
+        /// <summary>A controller that has joined and been answered; the join's own MOLD_SUMMARY_INFO_REQ may come before or after the reply.</summary>
+        public static ControllerClient Joined(uint serial, byte type = (byte)CONTROLLERTYPE.CDC2KWin)
+        {
+            var c = new ControllerClient(type);
+            c.Join(serial);
+            Xunit.Assert.Equal(1u, c.Expect(MSGCOMMAND_S2C.JOIN_REPLY).Arg(1));
+            return c;
+        }
+
         public void Join(uint serial, string model = "TESTMODEL") =>
             Send(MSGCOMMAND_C2S.JOIN, Encoding.ASCII.GetBytes(model + "\0"), serial, BitConverter.ToUInt32(new byte[] { 1, 2, 3, 0 }, 0), SessionId);
 

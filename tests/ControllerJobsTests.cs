@@ -19,21 +19,6 @@ namespace welveTo.Tests
 
         public ControllerJobsTests(ServerFixture server) => cache = server.Container.Resolve<ICacheService>();
 
-        static ControllerClient Joined(uint serial, byte type = (byte)CONTROLLERTYPE.CDC2KWin)
-        {
-            var c = new ControllerClient(type);
-            c.Join(serial);
-            Assert.Equal(1u, c.Expect(MSGCOMMAND_S2C.JOIN_REPLY).Arg(1));
-            return c;
-        }
-
-        static TerminalClient Terminal()
-        {
-            var t = new TerminalClient();
-            t.Join("8888");
-            return t;
-        }
-
         static void Eventually(Func<bool> ok, int timeoutMs = 5000)
         {
             var until = DateTime.Now.AddMilliseconds(timeoutMs);
@@ -84,15 +69,15 @@ namespace welveTo.Tests
         [Fact]
         public void Alive_BothWays_SilentControllerTimesOutAndIsReportedOffline()
         {
-            using (var kept = Joined(10011))
+            using (var kept = ControllerClient.Joined(10011))
             using (var keeper = new Timer(_ => kept.Send(MSGCOMMAND_C2S.ALIVE), null, 0, 2000))
             {
                 Thread.Sleep(2000); // the kept controller's watchdog would run out first
-                using (var silent = Joined(10012))
+                using (var silent = ControllerClient.Joined(10012))
                 {
                     kept.Expect(MSGCOMMAND_S2C.ALIVE, 12000);
                     // Joined only now: the WebSocket stand-in drops a client that reads nothing for some seconds.
-                    using (var t = Terminal())
+                    using (var t = TerminalClient.Joined())
                         t.Expect<ControllerStatusMessage>(m => m.ControllerId == 10012 && m.IsDisconnected, 30000);
                     Eventually(() => silent.Closed);
                     Assert.False(kept.Closed);
@@ -103,8 +88,8 @@ namespace welveTo.Tests
         [Fact]
         public void StatusReply_SyncsTimeClearsUserSendsCountableFlag_AndFullStatusToTerminals()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10020))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10020))
             {
                 c.Send(MSGCOMMAND_C2S.STATUS_REPLY, Ascii("MOLD-S"), (uint)OPMODE.AUTO, (uint)JOBMODE.ID01);
                 var replies = c.ExpectAll(MSGCOMMAND_S2C.TIMESYNC, MSGCOMMAND_S2C.PWDLEVEL_REPLY, MSGCOMMAND_S2C.COUNTABLEFLAG_CHANGE);
@@ -123,8 +108,8 @@ namespace welveTo.Tests
         [Fact]
         public void CycleDataAlarmAndAudit_ReachTerminalsAndCache()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10030))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10030))
             {
                 c.Send(MSGCOMMAND_C2S.CYCLE_DATA, Ascii("Z_QDGODCNT\0Z_QDCYCTIM@42\012.5\0"), 2);
                 var cycle = t.Expect<CycleDataMessage>(m => m.ControllerId == 10030);
@@ -148,8 +133,8 @@ namespace welveTo.Tests
         [Fact]
         public void ModeLanguageAndShutdown_AreAppliedAndReported()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10040))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10040))
             {
                 c.Send(MSGCOMMAND_C2S.OPMODE_CHANGE, null, (uint)OPMODE.MANUAL, (uint)OPMODE.UNKNOWN);
                 Assert.Equal(OpModes.Manual, t.Expect<ControllerStatusMessage>(m => m.ControllerId == 10040 && m.OpMode != null).OpMode);
@@ -173,8 +158,8 @@ namespace welveTo.Tests
         [Fact]
         public void PasswordLevel_SystemUserIsAnswered_UnknownGoesToTerminals()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10050))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10050))
             {
                 c.Send(MSGCOMMAND_C2S.PWDLEVEL_REQ, null, Word("8888"));
                 var reply = c.Expect(MSGCOMMAND_S2C.PWDLEVEL_REPLY);
@@ -190,7 +175,7 @@ namespace welveTo.Tests
         [Fact]
         public void MoldData_IsStored_Listed_AndSentBack()
         {
-            using (var c = Joined(10060))
+            using (var c = ControllerClient.Joined(10060))
             {
                 c.Send(MSGCOMMAND_C2S.MOLDDATA, MoldBody("MOLD-X", ("0001", 11), ("0002", 22)), 6);
                 c.Expect(MSGCOMMAND_S2C.MOLDDATA_REPLY);
@@ -216,8 +201,8 @@ namespace welveTo.Tests
         [Fact]
         public void MoldSummaryReply_IsCached_AndSentToTheAskingTerminal()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10070))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10070))
             {
                 t.Send(new RequestMoldDataMessage(10070, t.NextSequence));
                 ControllerClient.Frame req;
@@ -235,7 +220,7 @@ namespace welveTo.Tests
         [Fact]
         public void JobModeList_HasTheFifteenNamesOfTheFile()
         {
-            using (var c = Joined(10080))
+            using (var c = ControllerClient.Joined(10080))
             {
                 c.Send(MSGCOMMAND_C2S.JOBMODE_LIST_REQ, null, (uint)LANGUAGE.EN);
                 var reply = c.Expect(MSGCOMMAND_S2C.JOBMODE_LIST_REPLY);
@@ -251,8 +236,8 @@ namespace welveTo.Tests
         [Fact]
         public void JobCards_AreAskedOfTerminals_ThenServedAndSelected()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10090))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10090))
             {
                 c.Send(MSGCOMMAND_C2S.MOLDDATA, MoldBody("MOLD-J", ("0001", 1)), 6);
                 c.Expect(MSGCOMMAND_S2C.MOLDDATA_REPLY);
@@ -285,8 +270,8 @@ namespace welveTo.Tests
         [Fact]
         public void ActionChange_ReachesTerminalsThatAskedForActions()
         {
-            using (var t = Terminal())
-            using (var c = Joined(10100))
+            using (var t = TerminalClient.Joined())
+            using (var c = ControllerClient.Joined(10100))
             {
                 c.Send(MSGCOMMAND_C2S.ACTION_CHANGE, null, 5);
                 Assert.Equal(3005u, t.Expect<ControllerActionMessage>(m => m.ControllerId == 10100).ActionId);
@@ -296,7 +281,7 @@ namespace welveTo.Tests
         [Fact]
         public void FramesBeforeJoin_WithWrongSession_OrBadCrc_AreDropped()
         {
-            using (var t = Terminal())
+            using (var t = TerminalClient.Joined())
             using (var c = new ControllerClient())
             {
                 c.Send(MSGCOMMAND_C2S.ALARMRAISED, Ascii("PREJOIN\0"), 1, session: 0);

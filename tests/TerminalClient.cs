@@ -25,6 +25,14 @@ namespace welveTo.Tests
         public void SendText(string json) =>
             ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
+        /// <summary>A terminal logged in with a password and filters.</summary>
+        public static TerminalClient Joined(string password = "8888", Filters filter = Filters.AllJobs)
+        {
+            var t = new TerminalClient();
+            t.Join(password, filter);
+            return t;
+        }
+
         /// <summary>Logs in with a password and waits for the JoinResponse.</summary>
         public JoinResponseMessage Join(string password, Filters filter = Filters.AllJobs) 
         {

@@ -15,21 +15,6 @@ namespace welveTo.Tests
         readonly ServerFixture server;
         public TerminalJobsTests(ServerFixture server) { this.server = server; }
 
-        static ControllerClient Machine(uint serial)
-        {
-            var c = new ControllerClient();
-            c.Join(serial);
-            c.Expect(MSGCOMMAND_S2C.JOIN_REPLY);    // the join's own MOLD_SUMMARY_INFO_REQ may come before or after it
-            return c;
-        }
-
-        static TerminalClient Terminal(string password = "8888", Filters filter = Filters.AllJobs)
-        {
-            var t = new TerminalClient();
-            t.Join(password, filter);
-            return t;
-        }
-
         /// <summary>Messages of this controller reaching the terminal, until done says so and then idle for quietMs.</summary>
         static List<Message> Collect(TerminalClient t, uint serial, Func<List<Message>, bool> done, int quietMs = 400)
         {
@@ -74,8 +59,8 @@ namespace welveTo.Tests
         public async System.Threading.Tasks.Task RequestControllersList_GivesConnectedAndStoredControllers()
         {
             await iChen.Persistence.Server.DataStore.AddControllerAsync(20003, "default", "Stored", ControllerTypes.CDC2K, "1.0.0", "M", "127.0.0.1", true);
-            using (var c = Machine(20002))
-            using (var t = Terminal())
+            using (var c = ControllerClient.Joined(20002))
+            using (var t = TerminalClient.Joined())
             {
                 c.Send(MSGCOMMAND_C2S.STATUS_REPLY, null, (uint)OPMODE.AUTO, (uint)JOBMODE.ID01);
                 c.Expect(MSGCOMMAND_S2C.COUNTABLEFLAG_CHANGE);      // sent once the modes are cached
@@ -89,8 +74,8 @@ namespace welveTo.Tests
         [Fact]
         public void RequestMoldData_AsksTheController_AndItsAnswerComesBackAsMoldData()
         {
-            using (var c = Machine(20004))
-            using (var t = Terminal())
+            using (var c = ControllerClient.Joined(20004))
+            using (var t = TerminalClient.Joined())
             {
                 t.Send(new RequestMoldDataMessage(20004, t.NextSequence));
                 ControllerClient.Frame req;
@@ -107,8 +92,8 @@ namespace welveTo.Tests
         [Fact]
         public void ReadMoldData_GivesTheCachedSetting()
         {
-            using (var c = Machine(20005))
-            using (var t = Terminal())
+            using (var c = ControllerClient.Joined(20005))
+            using (var t = TerminalClient.Joined())
             {
                 c.Send(MSGCOMMAND_C2S.AUDIT_TRAIL, Ascii("Z_QDHLDPRS\0"), 73, 70);
                 t.Expect<ControllerStatusMessage>(m => m.ControllerId == 20005 && m.Audit.Key != null);
@@ -122,8 +107,8 @@ namespace welveTo.Tests
         [Fact]
         public void OperatorInfo_ReachesTheControllerAsPwdLevelReply()
         {
-            using (var c = Machine(20006))
-            using (var t = Terminal())
+            using (var c = ControllerClient.Joined(20006))
+            using (var t = TerminalClient.Joined())
             {
                 t.Send(new OperatorInfoMessage(20006, 42, "Ann", "12", 3, t.NextSequence));
                 var reply = c.Expect(MSGCOMMAND_S2C.PWDLEVEL_REPLY);
@@ -136,8 +121,8 @@ namespace welveTo.Tests
         [Fact]
         public void JobCardsList_ReachesTheControllerAsJobCardListReply()
         {
-            using (var c = Machine(20007))
-            using (var t = Terminal())
+            using (var c = ControllerClient.Joined(20007))
+            using (var t = TerminalClient.Joined())
             {
                 var cards = new Dictionary<string, JobCard> { ["JC1"] = new JobCard("JC1", "M1", 5, 10) };
                 t.Send(new JobCardsListMessage(20007, cards, t.NextSequence));
@@ -153,10 +138,10 @@ namespace welveTo.Tests
         {
             var lackX = Filters.Alarms | Filters.CycleData | Filters.Actions | Filters.JobCardsList;
             var lackY = Filters.Audits | Filters.ControllersList | Filters.OperatorsList;
-            using (var all = Terminal())
-            using (var x = Terminal("8888", Filters.AllJobs & ~lackX))
-            using (var y = Terminal("8888", Filters.AllJobs & ~lackY))
-            using (var c = Machine(20008))
+            using (var all = TerminalClient.Joined())
+            using (var x = TerminalClient.Joined("8888", Filters.AllJobs & ~lackX))
+            using (var y = TerminalClient.Joined("8888", Filters.AllJobs & ~lackY))
+            using (var c = ControllerClient.Joined(20008))
             {
                 c.Send(MSGCOMMAND_C2S.ALARMRAISED, Ascii("AL01\0"), 1);
                 c.Send(MSGCOMMAND_C2S.AUDIT_TRAIL, Ascii("Z_QDINJSPD\0"), 5, 4);
@@ -220,7 +205,7 @@ namespace welveTo.Tests
             // real client: the server keys by the remote endpoint of its one listening port.
             var before = server.Core.Terminals.Select(x => $"{x.IP}:{x.Port}").ToList();
             string key;
-            using (var t = Terminal())
+            using (var t = TerminalClient.Joined())
             {
                 key = server.Core.Terminals.Select(x => $"{x.IP}:{x.Port}").Except(before).Single();
                 Assert.True(iChen.Persistence.Web.Host.CurrentStatus.Clients.ContainsKey(key));
