@@ -17,7 +17,15 @@ namespace welveTo.Tests
         public void Raise(PingArgs args) => Ping?.Invoke(this, args);
     }
 
-    public class PingListener : BaseDO, IEventFilter
+    /// <summary>A subscriber known only by its Guid id.</summary>
+    public class PingGidListener : BaseDO
+    {
+        public PingGidListener(ILogger log) : base(log) { }
+        public readonly List<int> Got = new List<int>();
+        [SubscribesTo("BrokerTests.Ping")] public void HandleEvent(object sender, PingArgs args) => Got.Add(args.N);
+    }
+
+    public class PingListener : PingGidListener, IEventFilter
     {
         public PingListener(ILogger log) : base(log) { }
         public string ID => null;
@@ -25,8 +33,6 @@ namespace welveTo.Tests
         public int Port { get; set; }
         public string OrgId => null;
         public CLIENT_TYPE ClientType => CLIENT_TYPE.TERMINAL;
-        public readonly List<int> Got = new List<int>();
-        [SubscribesTo("BrokerTests.Ping")] public void HandleEvent(object sender, PingArgs args) => Got.Add(args.N);
     }
 
     [Collection("server")]
@@ -44,11 +50,14 @@ namespace welveTo.Tests
             var pub = fx.Container.Resolve<PingPublisher>();
             var a = fx.Container.Resolve<PingListener>(); a.Port = 1;
             var b = fx.Container.Resolve<PingListener>(); b.Port = 2;
+            var g = fx.Container.Resolve<PingGidListener>();
             var toB = FilterBuilder.BuildFilter("10.0.0.1", 2, CLIENT_TYPE.TERMINAL);
 
             pub.Raise(new PingArgs { N = 1 });
             pub.Raise(new PingArgs { N = 2, Filter = toB });                      // a filter not applied: everyone
             pub.Raise(new PingArgs { N = 3, Filter = toB, ApplyFilter = true });  // only the matching filter
+            pub.Raise(new PingArgs { N = 6, Filter = FilterBuilder.BuildFilter(g.GID), ApplyFilter = true });  // only that id
+            broker.UnregisterSubscriberAllEvent(g);
             broker.UnregisterSubscriberAllEvent(b);
             pub.Raise(new PingArgs { N = 4 });
             broker.UnregisterPublisherAllEvent(pub);
@@ -57,6 +66,7 @@ namespace welveTo.Tests
 
             Assert.Equal(new[] { 1, 2, 4 }, a.Got);
             Assert.Equal(new[] { 1, 2, 3 }, b.Got);
+            Assert.Equal(new[] { 1, 2, 6 }, g.Got);
         }
     }
 }

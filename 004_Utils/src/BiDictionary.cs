@@ -8,8 +8,8 @@ namespace Utils {
 		private Dictionary<T2, T1> _reverse = new Dictionary<T2, T1>();
 
 		public BiDictionary() {
-			Forward = new Indexer<T1, T2>(_forward);
-			Reverse = new Indexer<T2, T1>(_reverse);
+			Forward = new Indexer<T1, T2>(_forward, _reverse);
+			Reverse = new Indexer<T2, T1>(_reverse, _forward);
 		}
 
 		public void Add(T1 t1,T2 t2) {
@@ -46,9 +46,11 @@ namespace Utils {
 
 		public class Indexer<T3, T4> {
 			private Dictionary<T3, T4> _dictionary;
+			private Dictionary<T4, T3> _other;
 
-			public Indexer(Dictionary<T3,T4> dictionary) {
+			public Indexer(Dictionary<T3,T4> dictionary, Dictionary<T4,T3> other) {
 				_dictionary = dictionary;
+				_other = other;
 			}
 
 			public T4 this[T3 index] {
@@ -62,7 +64,15 @@ namespace Utils {
 				}
 
 				set {
+					// Both directions change together: the old pairs of the key and of the value go.
+					T4 oldValue;
+					if (_dictionary.TryGetValue(index, out oldValue))
+						_other.Remove(oldValue);
+					T3 oldIndex;
+					if (_other.TryGetValue(value, out oldIndex))
+						_dictionary.Remove(oldIndex);
 					_dictionary[index] = value;
+					_other[value] = index;
 				}
 			}
 		}

@@ -75,9 +75,9 @@ namespace Utils
         {
             return ((sub, s, args) =>
             {
-                if (sub.Reference is IEventFilter)
+                if (sub.Reference is IGId)
                 {
-                    var client = (IEventFilter)sub.Reference;
+                    var client = (IGId)sub.Reference;
                     if (client.GID == gId)
                     {
                         sub.MethodDelegate(s, args);

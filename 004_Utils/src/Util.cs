@@ -22,7 +22,7 @@ namespace Utils {
 			var t = o.GetType();
 			var props = t.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
 			foreach (var prp in props) {
-				if (prp.PropertyType.Module.ScopeName != "CommonLanguageRuntimeLibrary") {
+				if (prp.PropertyType.Module.ScopeName != "CommonLanguageRuntimeLibrary" && !prp.PropertyType.IsEnum) {
 					var value = prp.GetValue(o);
 					if (value == null) {
 						var info = prp.Name + " is NULL";
