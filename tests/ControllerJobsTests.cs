@@ -116,6 +116,8 @@ namespace welveTo.Tests
                 Assert.Equal(42, cycle.Data["Z_QDGODCNT"]);
                 Assert.Equal(12.5, cycle.Data["Z_QDCYCTIM"]);
                 Eventually(() => cache.GetFieldDictionary(10030, "LastCycleData").Result?.Count == 2);
+                c.Send(MSGCOMMAND_C2S.CYCLE_DATA, Ascii("Z_QDGODCNT\0Z_QDCYCTIM@43\012.5\0"), 3);      // CDC's count is not checked
+                Assert.Equal(43, t.Expect<CycleDataMessage>(m => m.ControllerId == 10030).Data["Z_QDGODCNT"]);
 
                 c.Send(MSGCOMMAND_C2S.ALARMRAISED, Ascii("AL01\0"), 1);
                 var alarm = t.Expect<ControllerStatusMessage>(m => m.ControllerId == 10030 && m.Alarm.Key != null).Alarm;

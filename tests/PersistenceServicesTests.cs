@@ -43,7 +43,7 @@ namespace welveTo.Tests
         static void RoundTrip(ICacheService cache, uint serial, string org)
         {
             uint offline = serial + 1, removed = serial + 2;
-            var time = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Local);
+            var time = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
             foreach (var id in new[] { serial, offline, removed })
             {
                 cache.SetSerialId(id, org).Wait();
@@ -72,6 +72,7 @@ namespace welveTo.Tests
             Assert.True(cache.GetFieldBool(serial, "Alarm").Result);
             Assert.Equal(210.5, cache.GetFieldDouble(serial, "Temp").Result);
             Assert.Null(cache.GetFieldString(serial, "JobCardId").Result);
+            Assert.Equal(DateTimeKind.Utc, cache.GetFieldDateTime(serial, "LastConnectionTime").Result.Kind);
             Assert.Equal(time, cache.GetFieldDateTime(serial, "LastConnectionTime").Result);
             Assert.Equal(3.5, cache.GetFieldDictionaryItem(serial, "Settings", "Z_QDTEMP").Result);
             Assert.Equal(3.5, cache.GetFieldDictionary(serial, "Settings").Result["Z_QDTEMP"]);
@@ -88,6 +89,7 @@ namespace welveTo.Tests
             Assert.Equal(7u, m.OperatorId);
             Assert.Equal("MOLD-A", m.MoldId);
             Assert.Equal(time, m.LastConnectionTime);
+            Assert.Equal(DateTimeKind.Utc, m.LastConnectionTime.Kind);
             Assert.Equal(12.5, m.LastCycleData["Z_QDCYCTIM"]);
 
             // Without an orgId the removed machine is listed again; the offline one never is.

@@ -192,7 +192,9 @@ namespace welveTo.Tests
                 t.Send(new RequestControllersListMessage(11));
                 Assert.Equal(new[] { "ControllersList" }, heard());
                 t.Send(new JoinMessage(null, "9999", Filters.AllJobs, 20));
-                Assert.Equal(0, t.Expect<JoinResponseMessage>().Level);
+                var refused = t.Expect<JoinResponseMessage>();
+                Assert.Equal(99u, refused.Result);
+                Assert.Equal(0, refused.Level);
                 t.Send(new RequestControllersListMessage(21));
                 Assert.Empty(heard());
             }

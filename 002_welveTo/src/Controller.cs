@@ -1121,7 +1121,9 @@ namespace welveTo
 
             log.Debug("-----------------------------");
             m_LastCycleData.Clear();
-            for (int i = 0; i < nNum; i++)
+            // Types that skip the count check may announce more pairs than they send; only the
+            // pairs present are read.
+            for (int i = 0; i < nNum && i < sarVal.Length; i++)
             {
                 string varname = m_ControllerType.MapCycleDataName(sarVarName[i]);
                 double anrVal;

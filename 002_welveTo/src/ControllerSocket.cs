@@ -370,10 +370,12 @@ namespace welveTo
                         catch (SocketException e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] Error receiving data from the socket: {e.Message}");
+                            return false;
                         }
                         catch (Exception e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] {e.Message}");
+                            return false;
                         }
 
                         // header[0] = 0x40
@@ -389,10 +391,12 @@ namespace welveTo
                         catch (SocketException e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] Error receiving data from the socket: {e.Message}");
+                            return false;
                         }
                         catch (Exception e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] {e.Message}");
+                            return false;
                         }
 
                         // header[1] = 0x20, Header size = 64
@@ -430,10 +434,12 @@ namespace welveTo
                         catch (SocketException e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] Error receiving data from the socket: {e.Message}");
+                            return false;
                         }
                         catch (Exception e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] {e.Message}");
+                            return false;
                         }
 
                         // m_DataRead = 64, m_DataRemaining = 0
@@ -515,10 +521,12 @@ namespace welveTo
                         catch (SocketException e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] Error receiving data from the socket: {e.Message}");
+                            return false;
                         }
                         catch (Exception e)
                         {
                             Console.Error.WriteLine($"[{IP}:{Port}] {e.Message}");
+                            return false;
                         }
 
                         // receive more by nLeftSize:
@@ -608,8 +616,6 @@ namespace welveTo
                 sock.Shutdown(SocketShutdown.Both);
                 IsSocketAlive = false;
                 Thread.Sleep(10);
-                if (sock.Connected)
-                    sock.Close();
             }
             catch (SocketException e)
             {
@@ -618,6 +624,11 @@ namespace welveTo
             catch (Exception e)
             {
                 log.Error(e, "Socket close failed!");
+            }
+            finally
+            {
+                // Closed whether or not the shutdown succeeded, so the handle is always released.
+                sock?.Close();
             }
 
             // Clear any half-read frame so a reused instance starts again by hunting for the magic

@@ -34,9 +34,17 @@ namespace welveTo
 
             bShutDown = false;
             listener = new Socket(AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp);
-            listener.Bind(new IPEndPoint(ipAddress,port));
-            // Backlog of 10 pending connections.
-            listener.Listen(10);
+            try
+            {
+                listener.Bind(new IPEndPoint(ipAddress,port));
+                // Backlog of 10 pending connections.
+                listener.Listen(10);
+            }
+            catch
+            {
+                listener.Close();
+                throw;
+            }
             log.Info("Listening for socket [{0}] on {1}", id, ipAddress == IPAddress.Any ? string.Format("port {0}", port) : string.Format("{0}:{1}", ipAddress, port));
             listener.BeginAccept(new AsyncCallback(OnConnectRequest), listener);
             log.Info("Controller TCP Listener [{0}] Started.", id);

@@ -448,6 +448,9 @@ namespace welveTo
                     item.Value.Close();
                 }
 
+                // No more timer ticks after shutdown.
+                m_ServerTimer?.Dispose();
+
                 // Stop processing OUT messages, process all IN messages
                 m_ProcessOutputs = false;
 

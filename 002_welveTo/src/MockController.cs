@@ -236,7 +236,7 @@ namespace welveTo
             else
             {
                 alarmValue = 1;
-                alarmVar = AlarmMap[rand.Next(1, 10)];
+                alarmVar = AlarmMap[rand.Next(1, 11)];
             }
 
             var data = new ControllerSocketRecvMsgEventArgs().With(x =>
@@ -323,8 +323,9 @@ namespace welveTo
 
                 var prodlen = 400;
 
-                // The first moldlen bytes are left zero; no name bytes are ever copied into them.
+                // The first moldlen bytes hold the mold name.
                 var moldinfo = new byte[ prodlen * (0x04 + 0x04) + verb];
+                Array.Copy(Encoding.ASCII.GetBytes(genmoldname), moldinfo, moldlen);
 
                 for (int i = 0; i < prodlen; i++)
                 {

@@ -340,7 +340,7 @@ namespace welveTo
                 });
                 return await Task.FromResult(outArg);
             }
-            catch { return null; }
+            catch (Exception e) { log.Error(e); return null; }
         }
 
         protected async Task<TerminalSendMsgEventArgs> HandleReqMoldData(TerminalWebSocketRecvMsgEventArgs arg)
@@ -392,8 +392,8 @@ namespace welveTo
             User user = await userService.GetUser(inMsg.OrgId ?? userService.defaultOrgId, inMsg.Password).ConfigureAwait(false);
             string username;
             // A failed login clears both Filters and OrgId, so every filtered request and
-            // forwarded update is dropped until the next successful Join, yet a JoinResponse is
-            // still sent.
+            // forwarded update is dropped until the next successful Join; its JoinResponse
+            // carries the refusal code 99 instead of 101.
             if (user == null)
             {
                 username = "Unknown";
@@ -425,7 +425,7 @@ namespace welveTo
             // below this value is ignored by the sequence-checked handlers.
             m_LastJoinCounter = inMsg.Sequence;
 
-            uint JoinResult = 101;
+            uint JoinResult = (user == null) ? 99u : 101u;
 
             var outArg = new TerminalSendMsgEventArgs().With(x =>
             {

@@ -185,7 +185,7 @@ namespace welveTo
 
       // If setup fails, wsServer stays null and no handlers are attached. Close() then only closes
       // tracked sessions.
-      if (!wsServer.Setup(port))
+      if (!wsServer.Setup(ipAddress.ToString(), port))
       {
         log.Error("WebSocket setup failed!");
 
@@ -217,9 +217,11 @@ namespace welveTo
     /// </summary>
     public void Close()
     {
-      // Tracked sessions are closed with ServerShutdown before the server is stopped.
-      foreach (KeyValuePair<string, WebSocketSession> kv in wsSessions)
-        if (kv.Value.Connected) kv.Value.Close(CloseReason.ServerShutdown);
+      // Tracked sessions are closed with ServerShutdown before the server is stopped. The
+      // sessions are locked because connect and close callbacks run on other threads.
+      lock (wsSessions)
+        foreach (KeyValuePair<string, WebSocketSession> kv in wsSessions)
+          if (kv.Value.Connected) kv.Value.Close(CloseReason.ServerShutdown);
 
       if (wsServer != null)
       {
@@ -239,7 +241,8 @@ namespace welveTo
       // same endpoint replaces the earlier entry.
       string key = ip + ":" + port.ToString();
 
-      wsSessions[key] = session;
+      lock (wsSessions)
+        wsSessions[key] = session;
 
       log.Info("New WebSocket Session from {0}:{1} Connected.", ip, port);
 
@@ -273,15 +276,18 @@ namespace welveTo
 
       // Only sessions still tracked raise the disconnect event, so a repeated close notification
       // for one endpoint raises it once.
-      if (wsSessions.ContainsKey(key))
+      lock (wsSessions)
       {
-        log.Info("WebSocket Session from {0}:{1} closed.", ip, port);
+        if (wsSessions.ContainsKey(key))
+        {
+          log.Info("WebSocket Session from {0}:{1} closed.", ip, port);
 
-        wsSessions.Remove(key);
+          wsSessions.Remove(key);
 
-        // A new wrapper is created here, so receivers cannot match it by reference to the wrapper
-        // given at connection; match on IP and Port instead.
-        OnWebSocketDisconnectEvent(new TerminalWebSocketSession(session));
+          // A new wrapper is created here, so receivers cannot match it by reference to the wrapper
+          // given at connection; match on IP and Port instead.
+          OnWebSocketDisconnectEvent(new TerminalWebSocketSession(session));
+        }
       }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the SuperWebSocket library, which can't be had: a WebSocket server on one port of
-// all interfaces, accepting any path. The work is done by deniszykov.WebSocketListener (namespace
+// Stand-in for the SuperWebSocket library, which can't be had: a WebSocket server on one address
+// and port, accepting any path. The work is done by deniszykov.WebSocketListener (namespace
 // vtortola.WebSockets); this only turns its accept and read loops into the three events welveTo uses.
 
 using SuperSocket.SocketBase;
@@ -30,16 +30,17 @@ namespace SuperWebSocket
         public event Action<WebSocketSession, CloseReason> SessionClosed;
 
         /// <summary>
-        /// Prepares a listener on all interfaces at the port. Returns false if it cannot be made.
+        /// Prepares a listener on the address ("0.0.0.0" for all interfaces) at the port. Returns
+        /// false if it cannot be made.
         /// </summary>
-        public bool Setup(int port)
+        public bool Setup(string ip, int port)
         {
             try
             {
                 WebSocketListenerOptions options = new WebSocketListenerOptions();
                 options.Standards.RegisterRfc6455(_ => { });
 
-                listener = new WebSocketListener(new IPEndPoint(IPAddress.Any, port), options);
+                listener = new WebSocketListener(new IPEndPoint(IPAddress.Parse(ip), port), options);
                 return true;
             }
             catch (Exception)

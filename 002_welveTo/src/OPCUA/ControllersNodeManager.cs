@@ -285,10 +285,16 @@ namespace welveTo.OPCUA
         /// </summary>
         public void UpdateControllerSetting(uint id, string field, float value)
         {
-            if (!m_Controllers.ContainsKey(id))
-                return;
+            ControllerOpcUaModel c;
+            // Read under the same lock as UpdateControllerAsync's add, so a new machine being
+            // added on another thread cannot corrupt the lookup.
+            lock (m_Controllers)
+            {
+                if (!m_Controllers.ContainsKey(id))
+                    return;
 
-            var c = m_Controllers[id];
+                c = m_Controllers[id];
+            }
             lock (c)
             {
                 UpdateControllerData("Settings", c.Settings, c.SettingsRoot, id, field, value, null, true);
@@ -301,10 +307,14 @@ namespace welveTo.OPCUA
         /// </summary>
         public void UpdateControllerCycleData(uint id, string field, float value)
         {
-            if (!m_Controllers.ContainsKey(id))
-                return;
+            ControllerOpcUaModel c;
+            lock (m_Controllers)
+            {
+                if (!m_Controllers.ContainsKey(id))
+                    return;
 
-            var c = m_Controllers[id];
+                c = m_Controllers[id];
+            }
             lock (c)
             {
                 UpdateControllerData("LastCycleData", c.LastCycleData, c.CycleDataRoot, id, field, value, 
@@ -317,10 +327,14 @@ namespace welveTo.OPCUA
         /// </summary>
         public void UpdateControllerAlarm(uint id, string alarm, bool state)
         {
-            if (!m_Controllers.ContainsKey(id))
-                return;
+            ControllerOpcUaModel c;
+            lock (m_Controllers)
+            {
+                if (!m_Controllers.ContainsKey(id))
+                    return;
 
-            var c = m_Controllers[id];
+                c = m_Controllers[id];
+            }
             lock (c)
             {
                 UpdateControllerData("Alarms", c.Alarms, c.AlarmsRoot, id, alarm, state, null, true);

@@ -80,7 +80,7 @@ namespace welveTo.Services
       var text = await cache.GetAsync<string>(serialId, field).ConfigureAwait(false);
 
       // Parse throws if the field is missing or not a date string.
-      return (DateTime.Parse(text));
+      return (DateTime.Parse(text, null, System.Globalization.DateTimeStyles.RoundtripKind));
     }
 
     public Task<IReadOnlyDictionary<string, double>> GetFieldDictionary(uint serialId, string field) => cache.GetAsync<IReadOnlyDictionary<string, double>>(serialId, field);
@@ -162,7 +162,7 @@ namespace welveTo.Services
 
         // A missing LastConnectionTime falls back to default(DateTime) in round-trip text, which
         // parses back to DateTime.MinValue.
-        DateTime lastConnect = DateTime.Parse(GetFieldValue(values, "LastConnectionTime", default(DateTime).ToString("o")));
+        DateTime lastConnect = DateTime.Parse(GetFieldValue(values, "LastConnectionTime", default(DateTime).ToString("o")), null, System.Globalization.DateTimeStyles.RoundtripKind);
 
 
         Controller controller = new Controller(

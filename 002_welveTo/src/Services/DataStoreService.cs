@@ -181,7 +181,8 @@ namespace welveTo.Services {
                     moldCollection = await DataStore.SearchMoldsByControllerAndKeywordAsync((int)serialId, pattern).ConfigureAwait(false);
 
                 return moldCollection.ToList<Mold>();
-            } catch (Exception) {
+            } catch (Exception e) {
+                log.Error(e);
                 return null;
             }
         }
