@@ -98,7 +98,7 @@ namespace iChen.OpenProtocol
             Text = text;
         }
 
-        /// <summary>101 after a Join, 99 when a second connection is refused.</summary>
+        /// <summary>101 after a Join, 99 when the password is wrong or a second connection is refused.</summary>
         public uint Result { get; private set; }
         public byte Level { get; private set; }
         public string Text { get; private set; }
