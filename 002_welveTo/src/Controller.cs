@@ -2337,11 +2337,11 @@ namespace welveTo
 
         private static IControllerType CreateControllerType(CONTROLLERTYPE type)
         {
-            IControllerType m_ctrltype = null;
-            if (Ai.IsValidFor(type)) m_ctrltype = new Ai(type);
-            else if (CDC.IsValidFor(type)) m_ctrltype = new CDC(type);
-            else if (R3K.IsValidFor(type)) m_ctrltype = new R3K(type);
-            return m_ctrltype;
+            IControllerType controllerType = null;
+            if (Ai.IsValidFor(type)) controllerType = new Ai(type);
+            else if (CDC.IsValidFor(type)) controllerType = new CDC(type);
+            else if (R3K.IsValidFor(type)) controllerType = new R3K(type);
+            return controllerType;
         }
         
         private interface IControllerType

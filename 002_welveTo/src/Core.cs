@@ -227,21 +227,21 @@ namespace welveTo
 
                 // The wildcard host listens on every interface; this URL is also the one printed
                 // in the URL ACL hint below.
-                string sLocalChost = $"http://*:{config.iChenWeb_Port}/";
+                string sLocalHostUrl = $"http://*:{config.iChenWeb_Port}/";
                 try
                 {
                     if (config.EnableCloudLog)
                     {
                         iChen.Persistence.Web.Host.StartOWIN(config.CloudLog_Account, config.CloudLog_Key,
                             config.DatabaseSchema, config.DatabaseVersion,
-                            LocalIP ?? sLocalChost,
+                            LocalIP ?? sLocalHostUrl,
                             config.iChenWeb_WWW, config.iChenWeb_TerminalConfigFile, config.iChenWeb_Timeout);
                     }
                     else
                     {
                         iChen.Persistence.Web.Host.StartOWIN(
                             config.DatabaseSchema, config.DatabaseVersion,
-                            LocalIP ?? sLocalChost,
+                            LocalIP ?? sLocalHostUrl,
                             config.iChenWeb_WWW, config.iChenWeb_TerminalConfigFile, config.iChenWeb_ServerLogs_Path,
                             config.iChenWeb_Timeout);
                     }
@@ -257,7 +257,7 @@ namespace welveTo
                     log.Error("Reason: Not running under an administrator account.");
                     log.Error("Solution: Add an HTTP permission to the URL ACL.");
                     log.Error("Steps: (1) Run Command Prompt as administrator.");
-                    log.Error($"       (2) netsh http add urlacl url=\"{sLocalChost}\" user=everyone");
+                    log.Error($"       (2) netsh http add urlacl url=\"{sLocalHostUrl}\" user=everyone");
                     log.Error("---------------------------------------------------");
                     log.Error("iChen Server Initialization Failed!");
                     return;

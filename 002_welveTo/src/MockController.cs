@@ -319,12 +319,12 @@ namespace welveTo
                 x.Header = msgHeaderFactory();
                 x.Header.Arg1 = Util.GetByteArrayFromValue(moldlen);//name length
                 x.Header.Arg2 = Util.GetByteArrayFromIPString(tIP);
-                var verb = moldlen;
+                var offset = moldlen;
 
                 var prodlen = 400;
 
                 // The first moldlen bytes hold the mold name.
-                var moldinfo = new byte[ prodlen * (0x04 + 0x04) + verb];
+                var moldinfo = new byte[ prodlen * (0x04 + 0x04) + offset];
                 Array.Copy(Encoding.ASCII.GetBytes(genmoldname), moldinfo, moldlen);
 
                 for (int i = 0; i < prodlen; i++)
@@ -334,15 +334,13 @@ namespace welveTo
                     var v = i.ToString("0000");
                     var p = rand.Next(0, 9999);
 
-                    var ver = new byte[4];
-
-                    ver = Util.GetByteArrayFromValue(p);
+                    var valueBytes = Util.GetByteArrayFromValue(p);
 
 
-                    Array.Copy(Encoding.ASCII.GetBytes(v), 0, moldinfo, verb, 0x04);
-                    verb += 0x04;
-                    Array.Copy(ver, 0, moldinfo, verb, 0x04);
-                    verb += 0x04;
+                    Array.Copy(Encoding.ASCII.GetBytes(v), 0, moldinfo, offset, 0x04);
+                    offset += 0x04;
+                    Array.Copy(valueBytes, 0, moldinfo, offset, 0x04);
+                    offset += 0x04;
 
                 }
 
