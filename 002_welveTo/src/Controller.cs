@@ -362,7 +362,7 @@ namespace welveTo
         {
             get
             {
-                return (CONTROLLERTYPE)(m_ControllerType?.Type ?? CONTROLLERTYPE.UNKNOWN);
+                return m_ControllerType?.Type ?? CONTROLLERTYPE.UNKNOWN;
             }
         }
 
@@ -378,7 +378,7 @@ namespace welveTo
         {
             get
             {
-                return (uint)(m_ControllerType?.TextCharacterWidth ?? 0);
+                return m_ControllerType?.TextCharacterWidth ?? 0;
             }
         }
 
@@ -639,11 +639,11 @@ namespace welveTo
                         break;
 
                     default:
-                        if (IsValidTerminalMessageID((int)header.CommandID))
+                        if (IsValidTerminalMessageID(header.CommandID))
                         {
                             outMsg = await HandleTerminalMsg(arg).ConfigureAwait(false);
                         }
-                        else if (IsValidControllerMessageID((int)header.CommandID))
+                        else if (IsValidControllerMessageID(header.CommandID))
                         {
                             log.Info("[{0}] Controller Command Not Implemented : {1}", ID, (MSGCOMMAND_C2S)header.CommandID);
                         }
@@ -1282,7 +1282,7 @@ namespace welveTo
                 {
                     var controller = new iChen.OpenProtocol.Controller(SerialId, OP_ControllerType, Version.ToString(), Model
                         , $"{IP}:{Port}", OP_Opmode, OP_Jobmode, JobCardId
-                        , DisplayId, LastCycleData as IReadOnlyDictionary<string, double>, LastConnectionTime
+                        , DisplayId, LastCycleData, LastConnectionTime
                         , m_User.ID, MoldName);
                     x.Message = new iChen.OpenProtocol.ControllerStatusMessage(controller, (int)MsgHeader.PRIORITY_HIGHEST);
                     x.IP = IP;
@@ -1735,7 +1735,7 @@ namespace welveTo
 
             ControllerSendMsgEventArgs outMsg = null;
 
-            uint nMoldNameLength = (uint)(m_ControllerType.MoldSummaryHasMoldName ? header.Arg1.Get32BitsValueFromByteArray() : 0);
+            uint nMoldNameLength = m_ControllerType.MoldSummaryHasMoldName ? header.Arg1.Get32BitsValueFromByteArray() : 0;
             string sTerminalIP = header.Arg2.GetIPStringFromByteArray();
             ushort nTerminalPort = (ushort)header.Arg3.Get32BitsValueFromByteArray();
 

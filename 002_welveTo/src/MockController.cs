@@ -219,7 +219,7 @@ namespace welveTo
                         var evtFilter = (IEventFilter)sub.Reference;
                         if (evtFilter.ClientType == CLIENT_TYPE.TERMINAL)
                         {
-                            ((Action<object, object>)sub.MethodDelegate)(s, args);
+                            sub.MethodDelegate(s, args);
                         }
                     }
                 });
