@@ -715,8 +715,7 @@ namespace welveTo
 
                 // The CRC is computed over the encoded bytes and written at bytes 6 and 7,
                 // matching how received headers are checked.
-                var ps = Util.CalCRC(data, 8);
-                var crc = Util.GetByteArrayFromValue(ps);
+                var crc = Util.GetByteArrayFromValue(Util.CalCRC(data, 8));
                 Array.Copy(crc, 0, data, 6, crc.Length);
 
                 // start async send

@@ -251,7 +251,6 @@ namespace welveTo
                     // Only an HttpListenerException wrapped in TargetInvocationException is
                     // handled here; the early return skips setting m_IsInitialized to true.
                     m_IsInitialized = false;
-                    System.Net.HttpListenerException he = tie.InnerException as System.Net.HttpListenerException;
                     log.Error("Failed to start OWIN host.");
                     log.Error("---------------------------------------------------");
                     log.Error("Reason: Not running under an administrator account.");

@@ -546,8 +546,6 @@ namespace welveTo
 
         protected TerminalSendMsgEventArgs RedirectMessageToClient(TerminalWebSocketRecvMsgEventArgs arg)
         {
-            Message inMsg = arg.Message;
-
             var outArg = new TerminalSendMsgEventArgs().With(x =>
             {
                 // The incoming message object itself is forwarded, not a copy made here.

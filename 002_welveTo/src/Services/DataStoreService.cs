@@ -21,8 +21,7 @@ namespace welveTo.Services {
 
         public async System.Threading.Tasks.Task<Organization> GetOrg(string orgId) {
             try {
-                var org = await DataStore.GetOrgAsync(orgId).ConfigureAwait(false);
-                return org;
+                return await DataStore.GetOrgAsync(orgId).ConfigureAwait(false);
             } catch (Exception e) {
                 log.Error(e);
             }
@@ -142,8 +141,7 @@ namespace welveTo.Services {
 
         public async System.Threading.Tasks.Task<Mold> GetMold(int moldId) {
             try {
-                var mold = await DataStore.GetMoldAsync(moldId).ConfigureAwait(false);
-                return mold;
+                return await DataStore.GetMoldAsync(moldId).ConfigureAwait(false);
             } catch (Exception e) {
                 log.Error(e);
                 return null;
@@ -189,8 +187,7 @@ namespace welveTo.Services {
 
         public async System.Threading.Tasks.Task<ushort[]> GetMoldSettings(int moldId) {
             try {
-                var setting = await DataStore.GetMoldSettingsAsync(moldId).ConfigureAwait(false);
-                return setting;
+                return await DataStore.GetMoldSettingsAsync(moldId).ConfigureAwait(false);
             } catch (Exception e) {
                 log.Error(e);
             }
@@ -234,8 +231,7 @@ namespace welveTo.Services {
             EnsureJobModesDict();
             // Unknown languages fall back to English, so the file needs an "en" entry or this
             // throws KeyNotFoundException.
-            var dict = JobModesDict[!JobModesDict.ContainsKey(language) ? Languages.en : language];
-            return dict;
+            return JobModesDict[!JobModesDict.ContainsKey(language) ? Languages.en : language];
         }
     }
 }

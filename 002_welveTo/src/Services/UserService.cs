@@ -19,8 +19,7 @@ namespace welveTo.Services {
         /// </summary>
         public async Task<User> GetUser(string orgId, string password) {
             try {
-                var user = await DataStore.GetUserAsync(orgId, password).ConfigureAwait(false);
-                return user;
+                return await DataStore.GetUserAsync(orgId, password).ConfigureAwait(false);
             } catch(Exception e) {
                 log.Error(e);
             }
