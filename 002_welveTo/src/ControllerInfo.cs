@@ -106,7 +106,7 @@ namespace welveTo
             OrgId = controller.OrgId;
             IsUnderJobCardControl = false;
             JobCardId = null;
-            OP_Language = 0;
+            OP_Language = Languages.Unknown;
             OP_Opmode = OpModes.Offline;
             OP_Jobmode = JobModes.Offline;
             OP_ControllerType = controller.Type;

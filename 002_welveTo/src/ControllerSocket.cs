@@ -292,7 +292,7 @@ namespace welveTo
                     }
 
                     msg.ByteData = tmp;
-                    var br = msg.ByteData[47];
+                    var br = msg.ByteData[(int)MSGHEADER_FIELD_POS.pos_Reserved];
 
                     // A protocol is accepted only if the decoded controller type belongs to that
                     // protocol's group, the padding offset is 0 to 7 and byte 47 decodes to zero;
@@ -716,7 +716,7 @@ namespace welveTo
                 // The CRC is computed over the encoded bytes and written at bytes 6 and 7,
                 // matching how received headers are checked.
                 var crc = Util.GetByteArrayFromValue(Util.CalCRC(data, 8));
-                Array.Copy(crc, 0, data, 6, crc.Length);
+                Array.Copy(crc, 0, data, (int)MSGHEADER_FIELD_POS.pos_CRC, crc.Length);
 
                 // start async send
                 if (IsConnected && IsSocketAlive)

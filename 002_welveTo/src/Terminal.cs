@@ -355,7 +355,7 @@ namespace welveTo
                 {
                     x.Header = msgHeaderFactory();
                     x.Header.SenderID = 0x03000000;
-                    x.Header.CommandID = 0x8010;
+                    x.Header.CommandID = (int)MSGCOMMAND_T2S.MOLD_SUMMARY_INFO_REQ;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = inMsg.ControllerId.GetByteArrayFromValue();
 
@@ -452,7 +452,7 @@ namespace welveTo
                 {
                     x.Header = msgHeaderFactory();
                     x.Header.SenderID = 0x03000000;
-                    x.Header.CommandID = 0x8015;
+                    x.Header.CommandID = (int)MSGCOMMAND_T2S.CONTROLLER_PASSWORD_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = inMsg.OperatorId.GetByteArrayFromValue();
                     x.Header.Arg2 = ((uint)inMsg.Level).GetByteArrayFromValue();
@@ -505,7 +505,7 @@ namespace welveTo
                 {
                     x.Header = msgHeaderFactory();
                     x.Header.SenderID = 0x03000000;
-                    x.Header.CommandID = 0x8016;
+                    x.Header.CommandID = (int)MSGCOMMAND_T2S.CONTROLLER_JOBCARDLIST_REPLY;
                     x.Header.Priority = MsgHeader.PRIORITY_HIGHEST;
                     x.Header.Arg1 = inMsg.ControllerId.GetByteArrayFromValue();
                     // Arg2 carries the number of job cards, which matches the number of NUL-ended
