@@ -85,7 +85,7 @@ namespace welveTo
         int alarmValue = 0;
         string alarmVar = "";
         /// <summary>
-        /// Keys 1 to 10, but MockAlarm draws rand.Next(1, 10), which yields 1 to 9 only.
+        /// Keys 1 to 10; MockAlarm draws rand.Next(1, 11), which yields each of them.
         /// </summary>
         Dictionary<int, string> AlarmMap = new Dictionary<int, string>() {
             { 1, "AL01"},            { 2, "AL02"},            { 3, "AL03"},            { 4, "AL04"},            { 5, "AL05"},            { 6, "AL06"},            { 7, "AL07"},            { 8, "AL08"},            { 9, "AL09"},            { 10, "AL10"},
