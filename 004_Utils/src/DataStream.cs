@@ -124,7 +124,7 @@ namespace Utils {
 			Array.Copy(bytArray, 0, data2, 0, offset);
 
 			int j = offset;
-			uint delta = (uint)0x9E3779B9;
+			uint delta = 0x9E3779B9;
 			while (j + 8 <= bytArray.Length) {
 				uint y = 0;
 				uint z = 0;
@@ -194,7 +194,7 @@ namespace Utils {
 			uint z = data1[1];
 			uint sum = 0;
 			uint n = 32;
-			uint DELTA = (uint)0x9e3779b9;
+			uint DELTA = 0x9e3779b9;
 
 			while (n-- != 0) {
 				{
@@ -266,7 +266,7 @@ namespace Utils {
 			Array.Copy(bytArray, 0, data2, 0, offset);
 
 			int j = offset;
-			uint delta = (uint)0x9E3779B9;
+			uint delta = 0x9E3779B9;
 			while (j + 8 <= bytArray.Length) {
 				uint y = 0;
 				uint z = 0;
@@ -336,7 +336,7 @@ namespace Utils {
 			uint z = data1[1];
 			uint sum = 0xC6EF3720;
 			uint n = 32;
-			uint DELTA = (uint)0x9e3779b9;
+			uint DELTA = 0x9e3779b9;
 
 			while (n-- != 0) {
 				{
