@@ -14,7 +14,6 @@ namespace Utils{
             Queue<object> queueMissingParams = new Queue<object>(missingParamValues);
 
             MethodInfo delMeth = typeof(T).GetMethod("Invoke");
-            System.Type retType = delMeth.ReturnType;
             ParameterInfo[] delParams = delMeth.GetParameters();
 
             ParameterExpression[] paramsOfDelegate
@@ -62,7 +61,6 @@ namespace Utils{
             Queue<object> queueMissingParams = new Queue<object>(missingParamValues);
 
             MethodInfo delMeth = typeof(T).GetMethod("Invoke");
-            System.Type retType = delMeth.ReturnType;
             ParameterInfo[] delParams = delMeth.GetParameters();
 
             ParameterExpression[] paramsOfDelegate
