@@ -635,7 +635,7 @@ namespace welveTo
             ServerTimerEvent?.Invoke(this, arg);
         }
 
-        #region MyRegion
+        #region Event Handlers
 
         /// <summary>
         /// Handles new client connection event.

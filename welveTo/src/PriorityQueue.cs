@@ -85,7 +85,7 @@ namespace welveTo
                     if (r + 1 < n) {
                         if (m_Heap[r].Key > m_Heap[r + 1].Key)
                             r++;
-                    } else if (!((r < n)))
+                    } else if (!(r < n))
                         break;
                     // When the node's only child is the last slot (i*2 == n) there is no
                     // comparison or swap, and the loop keeps running with i unchanged.

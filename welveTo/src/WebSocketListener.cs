@@ -25,7 +25,7 @@ namespace welveTo
     /// gets the same ID.
     /// </summary>
     public string ID { get { return (this.id); } }
-    public string OrgId { get { return ((null)); } }
+    public string OrgId { get { return (null); } }
 
     /// <summary>
     /// This is always true, so in HandleEvent sending depends only on IsSocketAlive.
