@@ -280,21 +280,27 @@ namespace welveTo.OPCUA
         #region Setting changes
 
         /// <summary>
+        /// Null for an unknown serial number. Read under the same lock as UpdateControllerAsync's
+        /// add, so a new machine being added on another thread cannot corrupt the lookup.
+        /// </summary>
+        private ControllerOpcUaModel FindController(uint id)
+        {
+            lock (m_Controllers)
+            {
+                return m_Controllers.TryGetValue(id, out var c) ? c : null;
+            }
+        }
+
+        /// <summary>
         /// Unknown serial numbers are ignored; a machine must first be added at startup or by
         /// UpdateControllerAsync. apply is true, so the change is published at once.
         /// </summary>
         public void UpdateControllerSetting(uint id, string field, float value)
         {
-            ControllerOpcUaModel c;
-            // Read under the same lock as UpdateControllerAsync's add, so a new machine being
-            // added on another thread cannot corrupt the lookup.
-            lock (m_Controllers)
-            {
-                if (!m_Controllers.ContainsKey(id))
-                    return;
+            var c = FindController(id);
+            if (c == null)
+                return;
 
-                c = m_Controllers[id];
-            }
             lock (c)
             {
                 UpdateControllerData("Settings", c.Settings, c.SettingsRoot, id, field, value, null, true);
@@ -307,14 +313,10 @@ namespace welveTo.OPCUA
         /// </summary>
         public void UpdateControllerCycleData(uint id, string field, float value)
         {
-            ControllerOpcUaModel c;
-            lock (m_Controllers)
-            {
-                if (!m_Controllers.ContainsKey(id))
-                    return;
+            var c = FindController(id);
+            if (c == null)
+                return;
 
-                c = m_Controllers[id];
-            }
             lock (c)
             {
                 UpdateControllerData("LastCycleData", c.LastCycleData, c.CycleDataRoot, id, field, value, 
@@ -327,14 +329,10 @@ namespace welveTo.OPCUA
         /// </summary>
         public void UpdateControllerAlarm(uint id, string alarm, bool state)
         {
-            ControllerOpcUaModel c;
-            lock (m_Controllers)
-            {
-                if (!m_Controllers.ContainsKey(id))
-                    return;
+            var c = FindController(id);
+            if (c == null)
+                return;
 
-                c = m_Controllers[id];
-            }
             lock (c)
             {
                 UpdateControllerData("Alarms", c.Alarms, c.AlarmsRoot, id, alarm, state, null, true);
